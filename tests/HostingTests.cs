@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -16,6 +18,26 @@ namespace OpcServerProxy.Tests
                 Assert.Contains("Using serviceName=Northwind.OpcDataProxy", service.Output);
                 Assert.Equal(0, service.Stop());
                 Assert.Contains("Program terminates.", service.Output);
+            }
+        }
+
+        [Fact]
+        public void StartEndsWhenTheProxyConfigurationIsMissing()
+        {
+            var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            try
+            {
+                foreach (var file in Directory.GetFiles(ServiceProcess.OutputDirectory).Where(f => Path.GetFileName(f) != "Setup.xml"))
+                    File.Copy(file, Path.Combine(directory, Path.GetFileName(file)));
+                using (var service = new ServiceProcess(directory))
+                {
+                    Assert.NotEqual(0, service.WaitForExit());
+                    Assert.Contains("Cannot find: " + Path.Combine(directory, "Setup.xml"), service.Output);
+                }
+            }
+            finally
+            {
+                Directory.Delete(directory, true);
             }
         }
     }

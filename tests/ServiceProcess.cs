@@ -37,6 +37,11 @@ namespace OpcServerProxy.Tests
         public int Stop()
         {
             Process.Start("kill", "-INT " + process.Id).WaitForExit();
+            return WaitForExit();
+        }
+
+        public int WaitForExit()
+        {
             process.WaitForExit();
             return process.ExitCode;
         }
