@@ -170,7 +170,7 @@ namespace OpcServerProxy
 			{
 				WebOperationContext.Current.OutgoingResponse.ContentType = "application/javascript";
 
-                s = string.Format("{0}({1});", callbackFunctionName, rqEvent.Result);
+                s = string.Format("{0}({1});", callbackFunctionName, JsonConvert.SerializeObject(rqEvent.Result));
 			}
 
 

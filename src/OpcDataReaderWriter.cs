@@ -49,7 +49,6 @@ namespace OpcServerProxy
                     cl.LogInfo("Watch item path is set to: " + s.WatchItemPath);
                     // there is a watch path so create a group for it
                     CacheDataModel.ServerCollection[s.Alias].WatchItemPath = s.WatchItemPath;
-                    CacheDataModel.ServerCollection[s.Alias].RestartAfterInSeconds = s.RestartAfter;
                     var wt = CacheDataModel.ServerCollection[s.Alias].AddTag("WatchGroup", s.WatchItemPath);
                     if (wt == null)
                         throw new ApplicationException(string.Format("Could not register watchitempath: {0}", s.WatchItemPath));
@@ -60,6 +59,7 @@ namespace OpcServerProxy
                         cl2.LogWarning(string.Format("RestartAfter parameter too low, adjusting to 30 seconds: {0}", s.RestartAfter));
                         s.RestartAfter = 30;
                     }
+                    CacheDataModel.ServerCollection[s.Alias].RestartAfterInSeconds = s.RestartAfter;
 
 
                     int refreshSeconds = 1000;

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -68,6 +69,35 @@ namespace OpcServerProxy.Tests
         {
             Assert.Equal("{\"Temperature2\":null,\"Success\":true}", Sorted(JObject.Parse(Body(Post("ReadTags?callbackup=", "{\"TagList\":[\"Temperature2\"]}")))));
             Assert.Equal(HttpStatusCode.InternalServerError, Post("ReadTags?callbackup=", "{}").StatusCode);
+        }
+
+        [Fact]
+        public void WriteTagsAnswersEachTagsResult()
+        {
+            // The result comes serialised, then written as a JSON string.
+            var answer = JObject.Parse((string)JToken.Parse(Body(Post("WriteTags?callback=", "{\"Tag\":[\"Speed1\",\"Unknown\"],\"Value\":[\"3\",\"4\"]}"))));
+            Assert.False((bool)answer["Success"]);
+            Assert.Equal("{\"Tagname\":\"Speed1\",\"Success\":true,\"ErrorMessage\":\"\"}", answer["Results"][0].ToString(Formatting.None));
+            Assert.Equal("Tag alias Unknown not found in list of available tags", (string)answer["Results"][1]["ErrorMessage"]);
+            var mismatch = (string)JToken.Parse(Body(Post("WriteTags?callback=fn", "{\"Tag\":[\"Speed1\"],\"Value\":[\"1\",\"2\"]}")));
+            Assert.Equal("fn({\"Success\":false,\"ErrorMessage\":\"Mismatch in the number of tags and values to set. Check array sizes\",\"Results\":[]});", mismatch);
+        }
+
+        [Fact]
+        public void ValuesWrittenAsyncFlowBackThroughTheCache()
+        {
+            Assert.Equal("{\"Queued\":true}", Body(Post("WriteTagsAsync?callback=", "{\"Tag\":[\"Speed1\",\"Count1\"],\"Value\":[\"12.5\",\"7\"]}")));
+            JObject read = null;
+            for (int i = 0; i < 50 && (read == null || (string)read["Count1"] != "7"); i++)
+            {
+                Thread.Sleep(100);
+                read = JObject.Parse(Body(Post("ReadTags?callbackup=", "{\"TagList\":[\"Speed1\",\"Count1\"]}")));
+            }
+            Assert.Equal("{\"Count1\":\"7\",\"Speed1\":\"12.5\",\"Success\":true}", Sorted(read));
+            var set = JObject.Parse(Body(Get("ReadTagSet?name=line1")));
+            Assert.Equal("12.5", (string)set["Speed1"]);
+            var msSince1970 = (DateTime.Now - new DateTime(1970, 1, 1)).TotalMilliseconds;
+            Assert.InRange((double)set["Count1_ts"], msSince1970 - 10000, msSince1970);
         }
 
         private HttpResponseMessage Get(string uri)
