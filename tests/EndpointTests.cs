@@ -100,6 +100,17 @@ namespace OpcServerProxy.Tests
             Assert.InRange((double)set["Count1_ts"], msSince1970 - 10000, msSince1970);
         }
 
+        [Fact]
+        public void RepliesCarryTheCorsHeaders()
+        {
+            foreach (var response in new[] { Get("Tags"), Post("ReadTags?callbackup=", "{\"TagList\":[]}") })
+            {
+                Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+                Assert.Equal("GET, POST", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
+                Assert.Equal("Content-Type", response.Headers.GetValues("Access-Control-Allow-Headers").Single());
+            }
+        }
+
         private HttpResponseMessage Get(string uri)
         {
             return http.GetAsync(uri).Result;
