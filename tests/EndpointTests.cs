@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
-using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -88,11 +87,7 @@ namespace OpcServerProxy.Tests
         {
             Assert.Equal("{\"Queued\":true}", Body(Post("WriteTagsAsync?callback=", "{\"Tag\":[\"Speed1\",\"Count1\"],\"Value\":[\"12.5\",\"7\"]}")));
             JObject read = null;
-            for (int i = 0; i < 50 && (read == null || (string)read["Count1"] != "7"); i++)
-            {
-                Thread.Sleep(100);
-                read = JObject.Parse(Body(Post("ReadTags?callbackup=", "{\"TagList\":[\"Speed1\",\"Count1\"]}")));
-            }
+            ServiceProcess.Within(5, () => (string)(read = JObject.Parse(Body(Post("ReadTags?callbackup=", "{\"TagList\":[\"Speed1\",\"Count1\"]}"))))["Count1"] == "7");
             Assert.Equal("{\"Count1\":\"7\",\"Speed1\":\"12.5\",\"Success\":true}", Sorted(read));
             var set = JObject.Parse(Body(Get("ReadTagSet?name=line1")));
             Assert.Equal("12.5", (string)set["Speed1"]);

@@ -28,9 +28,15 @@ namespace OpcServerProxy.Tests
 
         public bool WaitFor(string text)
         {
-            for (int i = 0; i < 300 && !Output.Contains(text); i++)
+            return Within(30, () => Output.Contains(text));
+        }
+
+        // Checks the condition every 100 ms until it holds or the seconds are up; true when it held.
+        public static bool Within(int seconds, Func<bool> condition)
+        {
+            for (int i = 0; i < seconds * 10 && !condition(); i++)
                 Thread.Sleep(100);
-            return Output.Contains(text);
+            return condition();
         }
 
         // Ctrl+C, then the exit code.

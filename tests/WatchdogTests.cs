@@ -27,8 +27,7 @@ namespace OpcServerProxy.Tests
             proc.Start();
             try
             {
-                for (int i = 0; i < 50 && !(away.ReconnectFailureCount == 1 && here.WriteTag("Here.Level", "1")); i++)
-                    Thread.Sleep(100);
+                ServiceProcess.Within(5, () => away.ReconnectFailureCount == 1 && here.WriteTag("Here.Level", "1"));
                 Assert.Equal(1, away.ReconnectFailureCount);
                 OpcDataReaderWriter.WriteTag("Level", "2");
             }
