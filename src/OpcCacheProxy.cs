@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace OpcServerProxy
@@ -13,7 +14,7 @@ namespace OpcServerProxy
 			List<string> rval = new List<string>();
 			foreach (Domain.Tag cacheTag in Domain.CacheDataModel.TagAliasXRef.Values)
 			{
-				string[] sets = cacheTag.Set.ToLower().Split(',');
+				string[] sets = cacheTag.Set?.ToLower().Split(',') ?? new string[0];
 				for (int i = 0; i < sets.Length; i++)
 				{
 					if (!rval.Contains(sets[i]))
@@ -47,7 +48,7 @@ namespace OpcServerProxy
 			{
 			foreach (Domain.Tag cacheTag in Domain.CacheDataModel.TagAliasXRef.Values)
 			{
-				if (cacheTag.Set.ToLower().Contains(tagSetName.ToLower()))
+				if ((cacheTag.Set ?? "").ToLower().Split(',').Contains(tagSetName.ToLower()))
 				{
 					//Send values
 					tagName = "";
