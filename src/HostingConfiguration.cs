@@ -42,6 +42,7 @@ namespace OpcServerProxy
 			catch (Exception ex)
 			{
 				ConfigLogger.Instance.LogCritical(LogCategory, ex);
+				OpcDataReaderWriter.ServiceRunning.Set();
 				throw;
 			}
 
@@ -53,6 +54,7 @@ namespace OpcServerProxy
 			try
 			{
 				ConfigLogger.Instance.LogInfo(LogCategory, "Stopping HostingConfiguration");
+				OpcDaProxyService.monitorHost.Close();
 				OpcDataReaderWriter.ServiceRunning.Set();
 				ConfigLogger.Instance.LogInfo("Shutdown signalled.");
 				opcThread.Join();

@@ -17,6 +17,7 @@ namespace OpcServerProxy
 	public class OpcDaProxyService : IOpcDaProxyService
 	{
 		private const string LogCategory = "OpcDaProxyService";
+		internal static WebServiceHost monitorHost;
 
 		private static bool IsAcceptedCallbackName(string callbackFunctionName)
 		{
@@ -35,7 +36,7 @@ namespace OpcServerProxy
 
 			try
 			{
-				WebServiceHost monitorHost = new WebServiceHost(typeof(OpcDaProxyService));
+				monitorHost = new WebServiceHost(typeof(OpcDaProxyService));
 				{
 					monitorHost.Open();
 					ConfigLogger.Instance.LogCritical(LogCategory, "Monitor endpoint listening");
@@ -46,6 +47,7 @@ namespace OpcServerProxy
 			{
 
 				ConfigLogger.Instance.LogCritical(LogCategory, ex);
+				throw;
 			}
 		}
 

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -38,6 +40,27 @@ namespace OpcServerProxy.Tests
             finally
             {
                 Directory.Delete(directory, true);
+            }
+        }
+
+        [Fact]
+        public void StartEndsWhenTheListenerCannotOpen()
+        {
+            var port = new TcpListener(IPAddress.Loopback, 8080);
+            port.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            port.Start();
+            try
+            {
+                using (var service = new ServiceProcess(ServiceProcess.OutputDirectory))
+                {
+                    Assert.NotEqual(0, service.WaitForExit());
+                    Assert.Contains("Address already in use", service.Output);
+                    Assert.DoesNotContain("Initialization Complete", service.Output);
+                }
+            }
+            finally
+            {
+                port.Stop();
             }
         }
     }

@@ -46,9 +46,11 @@ namespace OpcServerProxy.Tests
             return WaitForExit();
         }
 
+        // Waits up to 30 s for the exit (ExitCode throws when it has not come), then the exit code.
         public int WaitForExit()
         {
-            process.WaitForExit();
+            if (process.WaitForExit(30000))
+                process.WaitForExit();
             return process.ExitCode;
         }
 
