@@ -87,7 +87,7 @@ namespace OpcServerProxy
 				WebOperationContext.Current.OutgoingResponse.ContentType = "application/javascript";
 				s = string.Format("{0}({1});", callbackFunctionName, tmp);
 			}
-			return new MemoryStream(Encoding.ASCII.GetBytes(s));
+			return new MemoryStream(Encoding.UTF8.GetBytes(s));
 
 		}
 
@@ -125,13 +125,13 @@ namespace OpcServerProxy
 				WebOperationContext.Current.OutgoingResponse.ContentType = "application/javascript";
 				s = string.Format("{0}({1});", callbackFunctionName, tmp);
 			}
-			return new MemoryStream(Encoding.ASCII.GetBytes(s));
+			return new MemoryStream(Encoding.UTF8.GetBytes(s));
 			
 		}
 
 		public Stream WriteTags(Domain.TagWriteRequest rq, string callbackFunctionName)
 		{
-			ConfigLogger.Instance.LogDebug(LogCategory, $"WriteTags: TagWriteRequest={rq.Tag}:{rq.Value} callbackFunctionName={callbackFunctionName}");
+			ConfigLogger.Instance.LogDebug(LogCategory, $"WriteTags: TagWriteRequest={rq?.Tag}:{rq?.Value} callbackFunctionName={callbackFunctionName}");
 			if (!IsAcceptedCallbackName(callbackFunctionName))
 				return null;
 			OpcServerProxy.Domain.TagWriteRequestEventArgs rqEvent = new Domain.TagWriteRequestEventArgs();
@@ -150,6 +150,7 @@ namespace OpcServerProxy
 			}
 			else
 			{
+				rqEvent.WaitHandle.Dispose();
 				if(rqEvent.Result == null)
 				{
 					rqEvent.Result = new Domain.TagWriteRequestResult() { ErrorMessage = "Undetermined write result", Success = false };
@@ -186,7 +187,7 @@ namespace OpcServerProxy
 
 		public Stream WriteTagsAsync(Domain.TagWriteRequest rq, string callbackFunctionName)
 		{
-			ConfigLogger.Instance.LogDebug(LogCategory, $"WriteTagsAsync: TagWriteRequest={rq.Tag}:{rq.Value} callbackFunctionName={callbackFunctionName}");
+			ConfigLogger.Instance.LogDebug(LogCategory, $"WriteTagsAsync: TagWriteRequest={rq?.Tag}:{rq?.Value} callbackFunctionName={callbackFunctionName}");
 			if (!IsAcceptedCallbackName(callbackFunctionName))
 				return null;
 			OpcServerProxy.Domain.TagWriteRequestEventArgs rqEvent = new Domain.TagWriteRequestEventArgs();
@@ -214,7 +215,7 @@ namespace OpcServerProxy
 
 
 
-			return new MemoryStream(Encoding.ASCII.GetBytes(s));
+			return new MemoryStream(Encoding.UTF8.GetBytes(s));
 		}
 
 		public Stream TagSets(string callbackFunctionName)
@@ -237,7 +238,7 @@ namespace OpcServerProxy
 
 				s = string.Format("{0}({1});", callbackFunctionName, JsonConvert.SerializeObject(tmp));
 			}
-			return new MemoryStream(Encoding.ASCII.GetBytes(s));
+			return new MemoryStream(Encoding.UTF8.GetBytes(s));
 		}
 
 		public Stream Tags(string callbackFunctionName)
@@ -260,7 +261,7 @@ namespace OpcServerProxy
 
 				s = string.Format("{0}({1});", callbackFunctionName, JsonConvert.SerializeObject(tmp));
 			}
-			return new MemoryStream(Encoding.ASCII.GetBytes(s));
+			return new MemoryStream(Encoding.UTF8.GetBytes(s));
 		}
 	}
 }
