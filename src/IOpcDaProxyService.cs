@@ -28,7 +28,7 @@ namespace OpcServerProxy
         System.IO.Stream ReadTagSet(string name, string callbackFunctionName, string includeServerAlias);
 
         [OperationContract]
-        [WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.Bare, RequestFormat = WebMessageFormat.Json, UriTemplate="ReadTags?callbackup={callbackFunctionName}")]
+        [WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.Bare, RequestFormat = WebMessageFormat.Json, UriTemplate="ReadTags?callback={callbackFunctionName}")]
         System.IO.Stream ReadTags(TagReadRequest rq, string callbackFunctionName);
 
         [OperationContract]

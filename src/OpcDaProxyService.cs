@@ -177,7 +177,7 @@ namespace OpcServerProxy
 			}
 
 
-			tmp = JsonConvert.SerializeObject(s);
+			tmp = s;
 
 			Encoding iso = Encoding.GetEncoding("ISO-8859-1");
 			byte[] isoBytes = iso.GetBytes(tmp);

@@ -66,19 +66,21 @@ namespace OpcServerProxy.Tests
         [Fact]
         public void ReadTagsAnswersTheListedTags()
         {
-            Assert.Equal("{\"Temperature2\":null,\"Success\":true}", Sorted(JObject.Parse(Body(Post("ReadTags?callbackup=", "{\"TagList\":[\"Temperature2\"]}")))));
-            Assert.Equal(HttpStatusCode.InternalServerError, Post("ReadTags?callbackup=", "{}").StatusCode);
+            Assert.Equal("{\"Temperature2\":null,\"Success\":true}", Sorted(JObject.Parse(Body(Post("ReadTags?callback=", "{\"TagList\":[\"Temperature2\"]}")))));
+            var jsonp = Body(Post("ReadTags?callback=fn", "{\"TagList\":[]}"));
+            Assert.StartsWith("fn({", jsonp);
+            Assert.EndsWith("});", jsonp);
+            Assert.Equal(HttpStatusCode.InternalServerError, Post("ReadTags?callback=", "{}").StatusCode);
         }
 
         [Fact]
         public void WriteTagsAnswersEachTagsResult()
         {
-            // The result comes serialised, then written as a JSON string.
-            var answer = JObject.Parse((string)JToken.Parse(Body(Post("WriteTags?callback=", "{\"Tag\":[\"Speed1\",\"Unknown\"],\"Value\":[\"3\",\"4\"]}"))));
+            var answer = JObject.Parse(Body(Post("WriteTags?callback=", "{\"Tag\":[\"Speed1\",\"Unknown\"],\"Value\":[\"3\",\"4\"]}")));
             Assert.False((bool)answer["Success"]);
             Assert.Equal("{\"Tagname\":\"Speed1\",\"Success\":true,\"ErrorMessage\":\"\"}", answer["Results"][0].ToString(Formatting.None));
             Assert.Equal("Tag alias Unknown not found in list of available tags", (string)answer["Results"][1]["ErrorMessage"]);
-            var mismatch = (string)JToken.Parse(Body(Post("WriteTags?callback=fn", "{\"Tag\":[\"Speed1\"],\"Value\":[\"1\",\"2\"]}")));
+            var mismatch = Body(Post("WriteTags?callback=fn", "{\"Tag\":[\"Speed1\"],\"Value\":[\"1\",\"2\"]}"));
             Assert.Equal("fn({\"Success\":false,\"ErrorMessage\":\"Mismatch in the number of tags and values to set. Check array sizes\",\"Results\":[]});", mismatch);
         }
 
@@ -87,7 +89,7 @@ namespace OpcServerProxy.Tests
         {
             Assert.Equal("{\"Queued\":true}", Body(Post("WriteTagsAsync?callback=", "{\"Tag\":[\"Speed1\",\"Count1\"],\"Value\":[\"12.5\",\"7\"]}")));
             JObject read = null;
-            ServiceProcess.Within(5, () => (string)(read = JObject.Parse(Body(Post("ReadTags?callbackup=", "{\"TagList\":[\"Speed1\",\"Count1\"]}"))))["Count1"] == "7");
+            ServiceProcess.Within(5, () => (string)(read = JObject.Parse(Body(Post("ReadTags?callback=", "{\"TagList\":[\"Speed1\",\"Count1\"]}"))))["Count1"] == "7");
             Assert.Equal("{\"Count1\":\"7\",\"Speed1\":\"12.5\",\"Success\":true}", Sorted(read));
             var set = JObject.Parse(Body(Get("ReadTagSet?name=line1")));
             Assert.Equal("12.5", (string)set["Speed1"]);
@@ -98,7 +100,7 @@ namespace OpcServerProxy.Tests
         [Fact]
         public void RepliesCarryTheCorsHeaders()
         {
-            foreach (var response in new[] { Get("Tags"), Post("ReadTags?callbackup=", "{\"TagList\":[]}") })
+            foreach (var response in new[] { Get("Tags"), Post("ReadTags?callback=", "{\"TagList\":[]}") })
             {
                 Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
                 Assert.Equal("GET, POST", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
