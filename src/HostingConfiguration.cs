@@ -23,15 +23,15 @@ namespace OpcServerProxy
 			try
 			{
 				ConfigLogger.Instance.LogInfo(LogCategory, "Starting HostingConfiguration Initialization");
-				string testPath = ConfigurationManager.AppSettings["ConfigurationFile"];
-				if(string.IsNullOrEmpty(testPath) || !File.Exists(testPath))
+				string configurationPath = ConfigurationManager.AppSettings["ConfigurationFile"];
+				if(string.IsNullOrEmpty(configurationPath) || !File.Exists(configurationPath))
 				{
-					testPath = AppDomain.CurrentDomain.BaseDirectory + "Setup.xml";
-					ConfigLogger.Instance.LogDebug(LogCategory, "Looking:" + testPath);
-					if (!File.Exists(testPath))
-						throw new ApplicationException("Cannot find: " + testPath);
+					configurationPath = AppDomain.CurrentDomain.BaseDirectory + "Setup.xml";
+					ConfigLogger.Instance.LogDebug(LogCategory, "Looking:" + configurationPath);
+					if (!File.Exists(configurationPath))
+						throw new ApplicationException("Cannot find: " + configurationPath);
 				}
-				config = Serializer<Domain.ProxyConfiguration>.DeSerializeObjectAsXml(testPath);
+				config = Serializer<Domain.ProxyConfiguration>.DeSerializeObjectAsXml(configurationPath);
 				opcThread = new Thread(OpcDataReaderWriter.Proc);
 				OpcDataReaderWriter.Initialize(config);
 				opcThread.Start();
@@ -42,7 +42,7 @@ namespace OpcServerProxy
 			catch (Exception ex)
 			{
 				ConfigLogger.Instance.LogCritical(LogCategory, ex);
-				OpcDataReaderWriter.ServiceRunning.Set();
+				OpcDataReaderWriter.ServiceStopping.Set();
 				throw;
 			}
 
@@ -55,7 +55,7 @@ namespace OpcServerProxy
 			{
 				ConfigLogger.Instance.LogInfo(LogCategory, "Stopping HostingConfiguration");
 				OpcDaProxyService.monitorHost.Close();
-				OpcDataReaderWriter.ServiceRunning.Set();
+				OpcDataReaderWriter.ServiceStopping.Set();
 				ConfigLogger.Instance.LogInfo("Shutdown signalled.");
 				opcThread.Join();
 

@@ -41,7 +41,7 @@ namespace OpcServerProxy
 		{
 
 			JObject returnValue = new JObject();
-			DateTime baseDataSwitch = new DateTime(1970, 1, 1);
+			DateTime unixEpoch = new DateTime(1970, 1, 1);
 			string tagName;
 
 			try
@@ -65,7 +65,7 @@ namespace OpcServerProxy
 
 						JProperty srvProp = new JProperty(tagName, val.Value);
 						returnValue.Add(srvProp);
-						srvProp = new JProperty(tagName + "_ts", (new TimeSpan(val.Timestamp.Ticks - baseDataSwitch.Ticks)).TotalMilliseconds);
+						srvProp = new JProperty(tagName + "_ts", (new TimeSpan(val.Timestamp.Ticks - unixEpoch.Ticks)).TotalMilliseconds);
 						returnValue.Add(srvProp);
 					}
 					else

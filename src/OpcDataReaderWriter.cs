@@ -62,10 +62,10 @@ namespace OpcServerProxy
                     CacheDataModel.ServerCollection[s.Alias].RestartAfterInSeconds = s.RestartAfter;
 
 
-                    int refreshSeconds = 1000;
-                    if (s.RefreshRateMs >30) { refreshSeconds = s.RefreshRateMs; }
+                    int refreshRateMs = 1000;
+                    if (s.RefreshRateMs >30) { refreshRateMs = s.RefreshRateMs; }
                     cl.LogInfo(LogCategory, string.Format("{0} refresh rate set to {1}", s.Alias, s.RefreshRateMs));
-                    CacheDataModel.ServerCollection[s.Alias].SetGroupActive("WatchGroup", true, refreshSeconds);
+                    CacheDataModel.ServerCollection[s.Alias].SetGroupActive("WatchGroup", true, refreshRateMs);
                 }
                 else
                 {
@@ -119,7 +119,7 @@ namespace OpcServerProxy
 
         public static void WriteTag(string alias, object tagvalue)
         {
-            var t = CacheDataModel.TagAliasXRef.Values.SingleOrDefault(asdf => asdf.Alias == alias);
+            var t = CacheDataModel.TagAliasXRef.Values.SingleOrDefault(tag => tag.Alias == alias);
 
             if (t != null)
             {
@@ -148,11 +148,11 @@ namespace OpcServerProxy
             return null;
 
         }
-        public static EventWaitHandle ServiceRunning = OpcDataAccess.Common.SyncEventFactory.OpenOrCreate(Guid.NewGuid().ToString(), false, EventResetMode.ManualReset );
+        public static EventWaitHandle ServiceStopping = OpcDataAccess.Common.SyncEventFactory.OpenOrCreate(Guid.NewGuid().ToString(), false, EventResetMode.ManualReset );
 
         public static void Proc()
         {
-            while (!ServiceRunning.WaitOne(10))
+            while (!ServiceStopping.WaitOne(10))
             {
                 //check the write queue
                 
@@ -255,11 +255,11 @@ namespace OpcServerProxy
                         r.Result.Results.Add(new TagWriteResult() { Success = true, Tagname = t, ErrorMessage = "" });
 
                     }
-                    catch (Exception tagd)
+                    catch (Exception ex)
                     {                                                
-                        cl.LogFatal(LogCategory, tagd);
+                        cl.LogFatal(LogCategory, ex);
                         r.Result.Success = false;
-                        r.Result.Results.Add(new TagWriteResult() { Success = false, Tagname = t, ErrorMessage = tagd.Message });                        
+                        r.Result.Results.Add(new TagWriteResult() { Success = false, Tagname = t, ErrorMessage = ex.Message });                        
                     }
 
                 }

@@ -11,8 +11,8 @@ namespace OpcServerProxy
             var exitCode = TopshelfExitCode.AbnormalExit;
             try
             {
-                String serviceName = GetPropertyName("ServiceName", "Northwind.OpcDataProxy");
-                String serviceDescription = GetPropertyName("ServiceDescription", "Northwind OPC DataProxy for Northwind Integration");
+                String serviceName = GetAppSetting("ServiceName", "Northwind.OpcDataProxy");
+                String serviceDescription = GetAppSetting("ServiceDescription", "Northwind OPC DataProxy for Northwind Integration");
                 Console.WriteLine("Using serviceName=" + serviceName + " serviceDescription=" + serviceDescription);
                 exitCode =
                   HostFactory.Run(x =>
@@ -39,7 +39,7 @@ namespace OpcServerProxy
             return (int)exitCode;
         }
 
-        private static string GetPropertyName(string appSettingName, string defaultValue)
+        private static string GetAppSetting(string appSettingName, string defaultValue)
         {
             var result = System.Configuration.ConfigurationManager.AppSettings[appSettingName];
             if (String.IsNullOrEmpty(result))

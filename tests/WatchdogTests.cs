@@ -23,7 +23,7 @@ namespace OpcServerProxy.Tests
             Assert.Throws<ApplicationException>(() => OpcDataReaderWriter.WriteTag("Level", "1"));
             here.LastWatchDogUpdateTime = away.LastWatchDogUpdateTime = DateTime.Now.AddSeconds(-31);
             var proc = new Thread(OpcDataReaderWriter.Proc);
-            OpcDataReaderWriter.ServiceRunning.Reset();
+            OpcDataReaderWriter.ServiceStopping.Reset();
             proc.Start();
             try
             {
@@ -33,7 +33,7 @@ namespace OpcServerProxy.Tests
             }
             finally
             {
-                OpcDataReaderWriter.ServiceRunning.Set();
+                OpcDataReaderWriter.ServiceStopping.Set();
                 proc.Join();
             }
         }
