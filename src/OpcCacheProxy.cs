@@ -51,7 +51,6 @@ namespace OpcServerProxy
 				if ((cacheTag.Set ?? "").ToLower().Split(',').Contains(tagSetName.ToLower()))
 				{
 					//Send values
-					tagName = "";
 					if (string.IsNullOrWhiteSpace(includeServerAlias) || includeServerAlias.ToLower().StartsWith("n"))
 					{
 						tagName = cacheTag.Alias;
@@ -65,7 +64,7 @@ namespace OpcServerProxy
 
 						JProperty srvProp = new JProperty(tagName, val.Value);
 						returnValue.Add(srvProp);
-						srvProp = new JProperty(tagName + "_ts", (new TimeSpan(val.Timestamp.Ticks - unixEpoch.Ticks)).TotalMilliseconds);
+						srvProp = new JProperty(tagName + "_ts", (val.Timestamp - unixEpoch).TotalMilliseconds);
 						returnValue.Add(srvProp);
 					}
 					else
@@ -101,7 +100,6 @@ namespace OpcServerProxy
 				if (tagList.Contains(cacheTag.Alias))
 				{
 					//Send values
-					tagName = "";
 					tagName = cacheTag.Alias;
 
 					if (cacheTag.Value != null)

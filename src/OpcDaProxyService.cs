@@ -37,10 +37,8 @@ namespace OpcServerProxy
 			try
 			{
 				monitorHost = new WebServiceHost(typeof(OpcDaProxyService));
-				{
-					monitorHost.Open();
-					ConfigLogger.Instance.LogCritical(LogCategory, "Monitor endpoint listening");
-				}
+				monitorHost.Open();
+				ConfigLogger.Instance.LogCritical(LogCategory, "Monitor endpoint listening");
 
 			}
 			catch (Exception ex)
@@ -138,11 +136,9 @@ namespace OpcServerProxy
 
 			rqEvent.Request = rq;
 			rqEvent.WaitHandle = SyncEventFactory.OpenOrCreate(Guid.NewGuid().ToString(), false, EventResetMode.ManualReset);
-			var wq = OpcDataReaderWriter.WriteQueue;
-			wq.Enqueue(rqEvent);
+			OpcDataReaderWriter.WriteQueue.Enqueue(rqEvent);
 
 			//Wait for the event to complete
-			string tmp = "";
 			bool completed = rqEvent.WaitHandle.WaitOne(10000);
 			if(!completed)
 			{
@@ -176,11 +172,8 @@ namespace OpcServerProxy
                 s = string.Format("{0}({1});", callbackFunctionName, JsonConvert.SerializeObject(rqEvent.Result));
 			}
 
-
-			tmp = s;
-
 			Encoding iso = Encoding.GetEncoding("ISO-8859-1");
-			byte[] isoBytes = iso.GetBytes(tmp);
+			byte[] isoBytes = iso.GetBytes(s);
 
 			return new MemoryStream(isoBytes);
 		}
@@ -194,8 +187,7 @@ namespace OpcServerProxy
 
 			rqEvent.Request = rq;
 			rqEvent.WaitHandle = null;
-			var wq = OpcDataReaderWriter.WriteQueue;
-			wq.Enqueue(rqEvent);
+			OpcDataReaderWriter.WriteQueue.Enqueue(rqEvent);
 
 			var rp = new { Queued = true };
 			// Write out the Response body

@@ -55,8 +55,7 @@ namespace OpcServerProxy
 
                     if (s.RestartAfter < 30)
                     {
-                        ConfigLogger cl2 = ConfigLogger.Instance;
-                        cl2.LogWarning(string.Format("RestartAfter parameter too low, adjusting to 30 seconds: {0}", s.RestartAfter));
+                        cl.LogWarning(string.Format("RestartAfter parameter too low, adjusting to 30 seconds: {0}", s.RestartAfter));
                         s.RestartAfter = 30;
                     }
                     CacheDataModel.ServerCollection[s.Alias].RestartAfterInSeconds = s.RestartAfter;

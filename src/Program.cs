@@ -52,10 +52,7 @@ namespace OpcServerProxy
             cl.LogFatal(LogCategory, "Kill application for complete service restart");
             try
             {
-                {
-                    var thisProc = System.Diagnostics.Process.GetCurrentProcess();
-                    thisProc.Kill();
-                }
+                System.Diagnostics.Process.GetCurrentProcess().Kill();
 
             }
             catch (Exception ex)

@@ -7,7 +7,6 @@ namespace OpcServerProxy.Domain
     public class CacheDataModel
     {
 
-        static TDictionary<string, OpcItemValueResult> _CurrentValues;
         public static TDictionary<string, OpcItemValueResult> CurrentValues { get; set; }
         static TDictionary<String, TList<Tag>> _ServerTagMap;
         static TDictionary<String, OpcDataAccess.OpcDataAccess> _ServerCollection;
@@ -20,7 +19,7 @@ namespace OpcServerProxy.Domain
 
             _TagAliasXRef = new TDictionary<string, Tag>();
 
-            _CurrentValues = new TDictionary<string, OpcItemValueResult>();
+            CurrentValues = new TDictionary<string, OpcItemValueResult>();
         }
 
         public static TQueue<OpcItemValueResult> ChangedEvents { get; set; }
